@@ -4,14 +4,17 @@ namespace CYVITIX.Integration.Adapters;
 /// Severity of a notification. Renderers map this to a colour and, where the
 /// platform has no colour bar, to a leading indicator.
 /// </summary>
+/// <remarks>
+/// Explicit values fix each tone's number; Neutral is 0, the default value.
+/// </remarks>
 public enum ChatTone
 {
     /// <summary>
     /// Neutral is first, so it is the default when Tone is not set.
     /// </summary>
-    Neutral,
-    Info,
-    Success,
-    Warning,
-    Danger,
+    Neutral = 0,
+    Info = 1,
+    Success = 2,
+    Warning = 3,
+    Danger = 4,
 }

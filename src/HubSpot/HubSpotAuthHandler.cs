@@ -16,7 +16,7 @@ public sealed class HubSpotAuthHandler(
     ILogger<HubSpotAuthHandler> logger) : IAuthHandler
 {
     public string Code => "hubspot";
-    public AuthenticationType Type => AuthenticationType.Oauth;
+    public AuthenticationType Type => AuthenticationType.OAuth;
 
     public Task<AuthStartResult> StartAsync(AuthStartRequest request, CancellationToken cancellationToken)
     {
