@@ -20,11 +20,17 @@ internal static class ChatLayout
 
         foreach (var fact in facts)
         {
-            // A long fact goes on its own row at once, while a short fact waiting in pending is
-            // held back. So with facts A (short), B (long) and C (short), the rows are B, then (A,
-            // C).
+            // A long fact first closes the row of a short fact waiting in pending, alone, then
+            // takes a row of its own. So with facts A (short), B (long) and C (short), the rows
+            // are A, B, C in the order given.
             if (fact.Value.Length > MaxColumnValueLength)
             {
+                if (pending is not null)
+                {
+                    rows.Add((pending, null));
+                    pending = null;
+                }
+
                 rows.Add((fact, null));
             }
             else if (pending is null)

@@ -777,7 +777,7 @@ public sealed class HubSpotAdapter : IntegrationAdapterBase
             PhoneNormalizationStrategy.E164 => digitsOnly.Length == 0 ? string.Empty : "+" + digitsOnly,
             PhoneNormalizationStrategy.HubSpotPhoneFormat => digitsOnly,
             PhoneNormalizationStrategy.LastTenDigits => digitsOnly.Length <= 10 ? digitsOnly : digitsOnly[^10..],
-            PhoneNormalizationStrategy.LastEightDigits => digitsOnly.TrimStart('0'),
+            PhoneNormalizationStrategy.LastEightDigits => digitsOnly.Length <= 8 ? digitsOnly : digitsOnly[^8..],
             PhoneNormalizationStrategy.Default => ApplyDefaultCountryCode(digitsOnly, defaultCountryCode),
             _ => trimmed
         };

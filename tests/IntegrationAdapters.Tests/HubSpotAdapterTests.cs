@@ -91,6 +91,17 @@ public class HubSpotAdapterTests
     }
 
     [Fact]
+    public async Task A_last_eight_digits_lookup_searches_the_last_eight_digits_of_the_callers_number()
+    {
+        var ctx = Context();
+        ctx.LookupObjects.Add(Contacts(PhoneMatchMode.ExactNormalized, PhoneNormalizationStrategy.LastEightDigits));
+
+        var (_, handler) = await SyncAsync(ctx, HubSpot(["c-1"]));
+
+        Assert.Equal([new Filter("phone", "EQ", "55550100")], Filters(handler.Requests[0].Body));
+    }
+
+    [Fact]
     public async Task A_call_that_matches_no_single_record_is_left_unlinked_or_skipped()
     {
         var ambiguous = Context();
