@@ -53,7 +53,7 @@ app.MapGet("/hooks/{name}", (string name) =>
 // HubSpot CRM objects: create from {"properties": {...}}, and search by filter groups.
 app.MapPost("/crm/v3/objects/{type}", async (string type, HttpRequest request) =>
 {
-    if (!Authorized(request)) return CrmError(401, "INVALID_AUTHENTICATION", "Authentication credentials not found or not issued here.");
+    if (!Authorized(request)) return NotAuthenticated();
 
     JsonObject? body;
     try
@@ -75,7 +75,7 @@ app.MapPost("/crm/v3/objects/{type}", async (string type, HttpRequest request) =
 
 app.MapPost("/crm/v3/objects/{type}/search", (string type, SearchRequest search, HttpRequest request) =>
 {
-    if (!Authorized(request)) return CrmError(401, "INVALID_AUTHENTICATION", "Authentication credentials not found or not issued here.");
+    if (!Authorized(request)) return NotAuthenticated();
 
     var filters = (search.FilterGroups ?? []).SelectMany(g => g.Filters ?? []).ToList();
     if (filters.FirstOrDefault(f => f.Operator is not ("EQ" or "CONTAINS_TOKEN")) is { } unsupported)
@@ -185,6 +185,9 @@ static string NewSecret() => Convert.ToHexString(RandomNumberGenerator.GetBytes(
 
 static string S256(string verifier)
     => Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+static IResult NotAuthenticated()
+    => CrmError(401, "INVALID_AUTHENTICATION", "Authentication credentials not found or not issued here.");
 
 static IResult CrmError(int status, string category, string message) => Results.Json(new { category, message }, statusCode: status);
 
