@@ -13,6 +13,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 
 var builder = WebApplication.CreateBuilder(args);
+// A search body is read by HubSpot's exact names (propertyName, operator, value), as HubSpot does.
+builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNameCaseInsensitive = false);
 var app = builder.Build();
 var clientId = app.Configuration["StandIn:ClientId"];
 var clientSecret = app.Configuration["StandIn:ClientSecret"];
@@ -78,6 +80,8 @@ app.MapPost("/crm/v3/objects/{type}/search", (string type, SearchRequest search,
     if (!Authorized(request)) return NotAuthenticated();
 
     var filters = (search.FilterGroups ?? []).SelectMany(g => g.Filters ?? []).ToList();
+    if (filters.Any(f => f.PropertyName is null || f.Operator is null))
+        return CrmError(400, "VALIDATION_ERROR", "Invalid input JSON: each filter needs propertyName and operator");
     if (filters.FirstOrDefault(f => f.Operator is not ("EQ" or "CONTAINS_TOKEN")) is { } unsupported)
         return CrmError(400, "VALIDATION_ERROR", $"operator {unsupported.Operator} is not supported here");
 

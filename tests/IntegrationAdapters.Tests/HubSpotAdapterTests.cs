@@ -12,7 +12,7 @@ public class HubSpotAdapterTests
 {
     private const string Api = "https://hubspot.example.test";
     private static readonly Guid Agent = Guid.NewGuid();
-    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions ExactNames = new(JsonSerializerDefaults.Web) { PropertyNameCaseInsensitive = false };
 
     private sealed record Filter(string PropertyName, string Operator, string Value);
 
@@ -51,7 +51,7 @@ public class HubSpotAdapterTests
         => JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, JsonElement>>>(handler.LastBody)!["properties"];
 
     private static Filter[] Filters(string searchBody)
-        => JsonDocument.Parse(searchBody).RootElement.GetProperty("filterGroups")[0].GetProperty("filters").Deserialize<Filter[]>(Web)!;
+        => JsonDocument.Parse(searchBody).RootElement.GetProperty("filterGroups")[0].GetProperty("filters").Deserialize<Filter[]>(ExactNames)!;
 
     private static async Task<(AdapterResult Result, RecordingHandler Handler)> SyncAsync(IntegrationContext ctx, RecordingHandler handler, CallPayload? call = null)
     {
