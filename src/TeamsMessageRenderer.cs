@@ -222,7 +222,7 @@ internal static class TeamsMessageRenderer
         {
             // The backslash itself is escaped too, so a literal "\" in the input cannot escape the
             // character after it.
-            if (ch is '*' or '`' or '~' or '[' or ']' or '\\')
+            if (ch is '*' or '_' or '`' or '~' or '[' or ']' or '\\')
                 sb.Append('\\');
             sb.Append(ch);
         }

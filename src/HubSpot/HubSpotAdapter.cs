@@ -59,7 +59,28 @@ public sealed class HubSpotAdapter : IntegrationAdapterBase
         var properties = BuildCallProperties(payload, resolvedSubject, activityConfig);
         // Linkage is resolved after the properties are built, so the owner it returns can replace
         // a mapped value before the write.
-        var linkage = await ResolveCallLinkageAsync(ctx, payload, activityConfig, cancellationToken).ConfigureAwait(false);
+        CallLinkageResult linkage;
+        try
+        {
+            linkage = await ResolveCallLinkageAsync(ctx, payload, activityConfig, cancellationToken).ConfigureAwait(false);
+        }
+        catch (HubSpotSearchFailedException ex)
+        {
+            // A failed lookup search is reported like a failed write, so a retry scheduler sees its
+            // errorClass and retryable instead of a skipped or unlinked call.
+            return AdapterResult.Fail(
+                ex.Failure.ErrorMessage!,
+                ex.Failure.ErrorClass,
+                JsonSerializer.Serialize(new
+                {
+                    errorClass = ex.Failure.ErrorClass,
+                    retryable = ex.Failure.Retryable,
+                    statusCode = ex.Failure.StatusCode,
+                    providerErrorCode = ex.Failure.ProviderErrorCode,
+                    providerErrorMessage = ex.Failure.ProviderErrorMessage
+                }));
+        }
+
         if (!linkage.ShouldWrite)
         {
             return AdapterResult.Skipped(linkage.SkipReason ?? "Call sync skipped due to CRM linkage rules");
@@ -669,11 +690,13 @@ public sealed class HubSpotAdapter : IntegrationAdapterBase
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ctx.Connection.AccessToken);
 
         using var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
-        // A failed search returns an empty list, which makes it look like "no match" rather than
-        // an error. The call can still be written unlinked if WriteWhenUnmatched allows it.
+        // A failed search is an error, not "no match": it stops the sync with the provider's error
+        // class rather than letting the call be skipped or written unlinked.
         if (!response.IsSuccessStatusCode)
         {
-            return new List<string>();
+            var error = ParseHubSpotError(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
+            var classification = ClassifyHubSpotError((int)response.StatusCode, error.Category);
+            throw new HubSpotSearchFailedException(HubSpotWriteResult.Fail($"HubSpot search failed {(int)response.StatusCode}: {error.Summary}", (int)response.StatusCode, classification.ErrorClass, classification.Retryable, error.Category, error.Message));
         }
 
         return ExtractHubSpotObjectIds(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
@@ -888,7 +911,7 @@ public sealed class HubSpotAdapter : IntegrationAdapterBase
             // present.
             var message = root.TryGetProperty("message", out var messageElement) ? messageElement.GetString() : null;
             var category = root.TryGetProperty("category", out var categoryElement) ? categoryElement.GetString() : null;
-            var summary = $"{category}: {message}".Trim();
+            var summary = string.Join(": ", new[] { category, message }.Where(x => !string.IsNullOrWhiteSpace(x)));
             if (!string.IsNullOrWhiteSpace(summary))
             {
                 return new HubSpotErrorSummary(category, message, summary);
@@ -899,8 +922,8 @@ public sealed class HubSpotAdapter : IntegrationAdapterBase
             // Fall through to generic parsing.
         }
 
-        // Non-JSON error bodies are cut to 600 characters so an HTML error page does not flood the
-        // stored message.
+        // Non-JSON error bodies, and JSON ones with neither property, are kept raw, cut to 600
+        // characters so an HTML error page does not flood the stored message.
         var fallback = body.Length > 600 ? body[..600] : body;
         return new HubSpotErrorSummary(null, null, fallback);
     }
@@ -983,6 +1006,10 @@ public sealed class HubSpotAdapter : IntegrationAdapterBase
     }
     private sealed record HubSpotErrorSummary(string? Category, string? Message, string Summary);
     private sealed record ErrorClassification(CrmErrorClass ErrorClass, bool Retryable);
+    private sealed class HubSpotSearchFailedException(HubSpotWriteResult failure) : Exception(failure.ErrorMessage)
+    {
+        public HubSpotWriteResult Failure { get; } = failure;
+    }
 
     /// <summary>
     /// When ShouldWrite is false, SkipReason explains why. The match fields are null whenever no

@@ -74,7 +74,7 @@ public class ChatAdapterTests
         var card = teams["attachments"]![0]!;
         Assert.Equal("application/vnd.microsoft.card.adaptive", card["contentType"]!.GetValue<string>());
         Assert.Equal("attention", card["content"]!["body"]![0]!["style"]!.GetValue<string>());
-        Assert.Contains("REQUIRED_FIELD_MISSING", Texts(card));
+        Assert.Contains(@"REQUIRED\_FIELD\_MISSING", Texts(card));
 
         var google = await AlertAsync("google-chat", SalesforceAlert);
         var header = google["cardsV2"]![0]!["card"]!["header"]!;
@@ -171,7 +171,7 @@ public class ChatAdapterTests
         Assert.Equal("attention", failedCard["body"]![0]!["style"]!.GetValue<string>());
         var failedTexts = Texts(failedCard);
         Assert.Contains(failedTexts, t => t.EndsWith("\n\n💡 A record with the same unique value already exists in Salesforce."));
-        Assert.Contains("DUPLICATE_VALUE", failedTexts);
+        Assert.Contains(@"DUPLICATE\_VALUE", failedTexts);
     }
 
     [Fact]

@@ -126,6 +126,22 @@ public class HubSpotAdapterTests
     }
 
     [Fact]
+    public async Task A_failed_lookup_search_fails_the_sync_so_it_can_be_retried()
+    {
+        var strict = Context();
+        strict.ActivityConfigs.Add(new CrmActivityConfig { Kind = ActivityKind.Call, WriteWhenUnmatched = false });
+        strict.LookupObjects.Add(Contacts());
+        var handler = new RecordingHandler((_, _) => RecordingHandler.Json(HttpStatusCode.TooManyRequests, """{"category":"RATE_LIMITS","message":"slow down"}"""));
+
+        var (result, _) = await SyncAsync(strict, handler);
+
+        Assert.Equal(AdapterOutcome.Failed, result.Outcome);
+        Assert.Equal(CrmErrorClass.RateLimited, result.ErrorClass);
+        Assert.True(JsonDocument.Parse(result.Json!).RootElement.GetProperty("retryable").GetBoolean());
+        Assert.Single(handler.Requests);
+    }
+
+    [Fact]
     public async Task Field_mappings_and_templates_set_the_written_properties()
     {
         var ctx = Context();
