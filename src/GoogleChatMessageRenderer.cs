@@ -135,7 +135,7 @@ internal static class GoogleChatMessageRenderer
         {
             // Example: a pair, then a single 10-character value, gives left = [a, c] and right =
             // [b], so one two-column row is emitted.
-            if (second is null && left.Count > 0 && first.Value.Length <= 28)
+            if (second is null && left.Count > 0 && first.Value.Length <= ChatLayout.MaxColumnValueLength)
             {
                 left.Add(FactLine(first));
             }

@@ -47,7 +47,7 @@ internal static class DiscordMessageRenderer
         {
             // A lone fact over 28 characters takes a full-width field and gets no spacer; shorter
             // lone facts still close their row with one.
-            if (right is null && left.Value.Length > 28)
+            if (right is null && left.Value.Length > ChatLayout.MaxColumnValueLength)
             {
                 rows.Add(FactField(left) with { Inline = false });
                 continue;
