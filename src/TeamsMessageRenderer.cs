@@ -46,7 +46,7 @@ internal static class TeamsMessageRenderer
         // Tenant and highlight share one ColumnSet, so each takes half the width when both are
         // present.
         if (m.TenantDisplay is { } tenant) caption.Add(LabelledValue(
-            label: $"🏢 Tenant",
+            label: "🏢 Tenant",
             value: tenant,
             color: "Accent",
             monospace: false));

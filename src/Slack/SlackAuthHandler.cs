@@ -15,10 +15,7 @@ public sealed class SlackAuthHandler : IAuthHandler
         => throw new InvalidOperationException("Slack uses an incoming webhook URL, not OAuth start");
 
     public Task<TokenBundle> CompleteAsync(AuthCompleteRequest request, CancellationToken cancellationToken)
-    {
-        var bundle = ChatWebhookUrl.Complete(request, "Slack", IsSlackWebhookHost, "https://hooks.slack.com/services/…");
-        return Task.FromResult(bundle);
-    }
+        => Task.FromResult(ChatWebhookUrl.Complete(request, "Slack", IsSlackWebhookHost, "https://hooks.slack.com/services/…"));
 
     public Task<TokenBundle> RefreshAsync(TenantIntegration connection, CancellationToken cancellationToken)
         => Task.FromResult(ChatWebhookUrl.Refresh(connection));
