@@ -694,9 +694,7 @@ public sealed class HubSpotAdapter : IntegrationAdapterBase
         // class rather than letting the call be skipped or written unlinked.
         if (!response.IsSuccessStatusCode)
         {
-            var error = ParseHubSpotError(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
-            var classification = ClassifyHubSpotError((int)response.StatusCode, error.Category);
-            throw new HubSpotSearchFailedException(HubSpotWriteResult.Fail($"HubSpot search failed {(int)response.StatusCode}: {error.Summary}", (int)response.StatusCode, classification.ErrorClass, classification.Retryable, error.Category, error.Message));
+            throw new HubSpotSearchFailedException(HubSpotFailure("search", (int)response.StatusCode, await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false)));
         }
 
         return ExtractHubSpotObjectIds(await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false));
@@ -855,11 +853,7 @@ public sealed class HubSpotAdapter : IntegrationAdapterBase
         var responseBody = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
-            var error = ParseHubSpotError(responseBody);
-            // The provider category feeds both the classification and ProviderErrorCode in the
-            // result.
-            var classification = ClassifyHubSpotError((int)response.StatusCode, error.Category);
-            return HubSpotWriteResult.Fail($"HubSpot write failed {(int)response.StatusCode}: {error.Summary}", (int)response.StatusCode, classification.ErrorClass, classification.Retryable, error.Category, error.Message);
+            return HubSpotFailure("write", (int)response.StatusCode, responseBody);
         }
 
         try
@@ -894,6 +888,18 @@ public sealed class HubSpotAdapter : IntegrationAdapterBase
         }
 
         return "https://api.hubapi.com";
+    }
+
+    /// <summary>
+    /// The failed result of a HubSpot request ("search" or "write") from its status and error body.
+    /// </summary>
+    private static HubSpotWriteResult HubSpotFailure(string action, int statusCode, string body)
+    {
+        var error = ParseHubSpotError(body);
+        // The provider category feeds both the classification and ProviderErrorCode in the
+        // result.
+        var classification = ClassifyHubSpotError(statusCode, error.Category);
+        return HubSpotWriteResult.Fail($"HubSpot {action} failed {statusCode}: {error.Summary}", statusCode, classification.ErrorClass, classification.Retryable, error.Category, error.Message);
     }
 
     private static HubSpotErrorSummary ParseHubSpotError(string body)
